@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Windows.Forms;
 using System.IO.Ports; //references the SerialPort library
 using System.ComponentModel;
 using System.Threading;
@@ -96,9 +95,8 @@ namespace BluetoothAppPomidor15
             serial.PortName = portName;
             serial.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
             serial.ReadTimeout = 100;//ms
+            timeLastReceived = DateTime.Now; //before Open, or the watchdog may drop the new link
             serial.Open();
-
-            timeLastReceived = DateTime.Now;
 
             connectionEstablished(this, EventArgs.Empty);
 
