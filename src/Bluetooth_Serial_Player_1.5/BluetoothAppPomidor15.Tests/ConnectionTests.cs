@@ -58,9 +58,8 @@ namespace BluetoothAppPomidor15.Tests
             var connection = Connect(0);
             Assert.Equal("established", events.Take(limit));
             Assert.True(connection.IsConnected);
-            device.WriteLine("first");
+            device.Write("first\nsecond\n"); //both lines may come in one DataReceived event
             Assert.Equal("received first", events.Take(limit));
-            device.WriteLine("second");
             Assert.Equal("received second", events.Take(limit));
 
             connection.Connect(9600, dir + "/bt", 0);

@@ -64,12 +64,14 @@ namespace BluetoothAppPomidor15
             try
             {
                 //AVOID SHARED RESOURCES by using locker object.
-                lock (locker)
+                while (serial.BytesToRead > 0) //one event may bring several lines
                 {
-                    lineRead = serial.ReadLine();
+                    lock (locker)
+                    {
+                        lineRead = serial.ReadLine();
+                        ThreadPool.QueueUserWorkItem(dataReceivedPasser, lineRead);
+                    }
                 }
-                
-                ThreadPool.QueueUserWorkItem(dataReceivedPasser);
             }
             catch (Exception ex)
             {
@@ -81,7 +83,7 @@ namespace BluetoothAppPomidor15
         {
             timeLastReceived = DateTime.Now;
             if (dataReceived != null)
-                dataReceived(this, lineRead);
+                dataReceived(this, (string)o);
                            
         }
 
