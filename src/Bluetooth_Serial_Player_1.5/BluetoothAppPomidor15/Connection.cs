@@ -9,7 +9,6 @@ namespace BluetoothAppPomidor15
 {
     class Connection
     {
-        string lineRead;
         SerialPort serial;
         BackgroundWorker bw;
         object locker = new object();
@@ -68,8 +67,7 @@ namespace BluetoothAppPomidor15
                 {
                     lock (locker)
                     {
-                        lineRead = serial.ReadLine();
-                        ThreadPool.QueueUserWorkItem(dataReceivedPasser, lineRead);
+                        ThreadPool.QueueUserWorkItem(dataReceivedPasser, serial.ReadLine());
                     }
                 }
             }
